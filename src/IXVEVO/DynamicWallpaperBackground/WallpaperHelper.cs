@@ -45,7 +45,8 @@ namespace IXVEVO.DynamicWallpaperBackground
 
         /// <summary>
         /// Creates and shows the player window and puts it behind the desktop icons; returns null,
-        /// after a log line, when that fails.
+        /// after a log line, when that throws. An attach that fails is logged by the worker, and
+        /// a display change attaches the window again.
         /// </summary>
         public PlayerView? SetDynamicWallpaper(string assetPath)
         {
@@ -56,18 +57,15 @@ namespace IXVEVO.DynamicWallpaperBackground
                 view.Show();
                 var handle = view.GetWindowHandle();
                 NativeMethodsWrapper.SetWindowStyles(handle);
-                if (_worker.AttachToDesktop(handle, _screens))
-                {
-                    return view;
-                }
+                _worker.AttachToDesktop(handle, _screens);
+                return view;
             }
             catch (Exception ex)
             {
                 LogHelper.WriteBgLog(message: "SetDynamicWallpaper failed: " + ex, logname: LogType.BgError);
+                view?.Close();
+                return null;
             }
-
-            view?.Close();
-            return null;
         }
 
         /// <summary>

@@ -15,11 +15,11 @@ namespace IXVEVO.DynamicWallpaperBackground
 
         /// <summary>
         /// Parents the window to the WorkerW behind the icons and places it over the internal
-        /// display. Returns false, after a log line, when it fails; it throws nothing.
+        /// display. A failure is logged; nothing is thrown.
         /// </summary>
         /// <param name="hwnd">The window to attach.</param>
         /// <param name="screens">All monitors of the desktop.</param>
-        public bool AttachToDesktop(IntPtr hwnd, List<DisplayMonitor> screens)
+        public void AttachToDesktop(IntPtr hwnd, List<DisplayMonitor> screens)
         {
             try
             {
@@ -27,15 +27,14 @@ namespace IXVEVO.DynamicWallpaperBackground
                 if (workerw == IntPtr.Zero || !NativeMethodsWrapper.TrySetParentWorkerW(hwnd, workerw))
                 {
                     LogHelper.WriteBgLog(message: $"Cannot attach window 0x{hwnd:X} to WorkerW 0x{workerw:X}.", logname: LogType.BgError);
-                    return false;
+                    return;
                 }
 
-                return PlaceOnInternalDisplay(hwnd, screens);
+                PlaceOnInternalDisplay(hwnd, screens);
             }
             catch (Exception ex)
             {
                 LogHelper.WriteBgLog(message: "AttachToDesktop failed: " + ex, logname: LogType.BgError);
-                return false;
             }
         }
 
@@ -44,32 +43,29 @@ namespace IXVEVO.DynamicWallpaperBackground
         /// monitor). The WorkerW's client area begins at the top-left corner of all monitors, so
         /// the bounds are given relative to it.
         /// </summary>
-        public bool PlaceOnInternalDisplay(IntPtr hwnd, List<DisplayMonitor> screens)
+        public void PlaceOnInternalDisplay(IntPtr hwnd, List<DisplayMonitor> screens)
         {
             var display = screens.FirstOrDefault(s => s.DeviceName == InternalDisplayName) ?? screens.FirstOrDefault();
             if (display == null)
             {
                 LogHelper.WriteBgLog(message: "No monitor to place the wallpaper window on.", logname: LogType.BgError);
-                return false;
+                return;
             }
 
             var bounds = display.Bounds;
             var originLeft = screens.Min(s => s.Bounds.Left);
             var originTop = screens.Min(s => s.Bounds.Top);
-            var placed = NativeMethods.SetWindowPos(
+            if (!NativeMethods.SetWindowPos(
                 hwnd,
                 IntPtr.Zero,
                 bounds.Left - originLeft,
                 bounds.Top - originTop,
                 bounds.Right - bounds.Left,
                 bounds.Bottom - bounds.Top,
-                NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
-            if (!placed)
+                NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE))
             {
                 LogHelper.WriteBgLog(message: $"Cannot place window 0x{hwnd:X} on {display.DeviceName}.", logname: LogType.BgError);
             }
-
-            return placed;
         }
     }
 }
