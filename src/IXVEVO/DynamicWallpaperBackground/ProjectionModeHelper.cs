@@ -18,7 +18,6 @@ namespace IXVEVO.DynamicWallpaperBackground
             try
             {
                 int result;
-                NativeMethods.DISPLAYCONFIG_TOPOLOGY_ID topology;
                 // The configuration may grow between the two calls; QueryDisplayConfig then asks
                 // for bigger buffers, and both calls are made again.
                 do
@@ -31,7 +30,7 @@ namespace IXVEVO.DynamicWallpaperBackground
 
                     var paths = new NativeMethods.DISPLAYCONFIG_PATH_INFO[pathCount];
                     var modes = new NativeMethods.DISPLAYCONFIG_MODE_INFO[modeCount];
-                    result = NativeMethods.QueryDisplayConfig(NativeMethods.QDC_DATABASE_CURRENT, ref pathCount, paths, ref modeCount, modes, out topology);
+                    result = NativeMethods.QueryDisplayConfig(NativeMethods.QDC_DATABASE_CURRENT, ref pathCount, paths, ref modeCount, modes, out var topology);
                     if (result == 0)
                     {
                         return topology;
