@@ -133,11 +133,11 @@ public partial class OptionPlus : Window, INotifyPropertyChanged
         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true))
         {
             // The style value is written after the wallpaper has been set, so the following
-            // SystemParametersInfo call is what makes the desktop reread these registry values.
+            // SystemParametersInfo call sets the wallpaper again to apply these registry values.
             key?.SetValue(@"WallpaperStyle", "6");
             key?.SetValue(@"TileWallpaper", "0");
         }
-        IXVEVO.DynamicWallpaperBackground.NativeMethods.SystemParametersInfo(26, 0, @"Control Panel\Desktop", IXVEVO.DynamicWallpaperBackground.NativeMethods.SPIF_UPDATEINIFILE);
+        IXVEVO.DynamicWallpaperBackground.NativeMethods.SystemParametersInfo(IXVEVO.DynamicWallpaperBackground.NativeMethods.SPI_SETDESKWALLPAPER, 0, wallpaperPath, IXVEVO.DynamicWallpaperBackground.NativeMethods.SPIF_UPDATEINIFILE | IXVEVO.DynamicWallpaperBackground.NativeMethods.SPIF_SENDWININICHANGE);
 
     }
 
@@ -147,6 +147,11 @@ public partial class OptionPlus : Window, INotifyPropertyChanged
         var orderScreens = GetAllScreensInfo();
         var locationDisplay = orderScreens.Find(d => d.DisplayName.Contains("Display1"));
         IXVEVO.DynamicWallpaperBackground.VideoMpvPlayer player = new IXVEVO.DynamicWallpaperBackground.VideoMpvPlayer(wallpaperPath, locationDisplay);
+        // A new theme or an unlock replaces the player that is still running.
+        if (myProcess != null && !myProcess.HasExited)
+        {
+            myProcess.Kill();
+        }
         myProcess = player.Start();
         // WaitForInputIdle returns after at most 2000 ms and waits only while the player has a
         // message loop; the extra 500 ms gives the player time to create its window, because
@@ -168,8 +173,7 @@ public partial class OptionPlus : Window, INotifyPropertyChanged
 
     private void SystemEvents_SessionSwitch(object sender, SessionSwitchEventArgs e)
     {
-        // Every exception raised while restarting the player is swallowed, so a failure on unlock
-        // shows nothing to the user.
+        // An exception raised while restarting the player is logged, not shown to the user.
         try
         {
             switch (e.Reason)
@@ -197,8 +201,9 @@ public partial class OptionPlus : Window, INotifyPropertyChanged
                     break;
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            IXVEVO.DynamicWallpaper.Logging.LogHelper.WriteBgLog("Restarting the player on unlock failed: " + ex, IXVEVO.DynamicWallpaper.Logging.LogType.BgError);
         }
     }
 }

@@ -54,8 +54,8 @@ namespace IXVEVO.DynamicWallpaperBackground
                     return;
                 }
                 // Runs only after the single-instance check passes, so a duplicate copy never
-                // raises its own priority.
-                Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.RealTime;
+                // raises its own priority. AboveNormal leaves input and system threads room to run.
+                Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.AboveNormal;
                 // The aspect ratio has to be resolved first, because _assetPath and
                 // _staticWallpaperPath are set only here. Every later step, and the display-change
                 // handler, reads them.

@@ -82,9 +82,6 @@ namespace IXVEVO.DynamicWallpaperBackground
                 if (wallpaperPath != userOwnedWallpaper)
                 {
                     LogHelper.WriteBgLog($"[{DateTime.Now:HH:mm:ss}] User set their owned wallpaper");
-                    // Marking it handled stops WPF from processing this WM_SETTINGCHANGE any
-                    // further.
-                    handled = true;
                     UserSetWindowsWallpaper?.Invoke(this, EventArgs.Empty);
                 }
             }
@@ -119,8 +116,7 @@ namespace IXVEVO.DynamicWallpaperBackground
 
         private async Task InitializeWebViewAsync()
         {
-            // Set only after the core has been created, so a timed-out or failed attempt may be
-            // run again.
+            // Set only after the core has been created, so a failed attempt may be run again.
             if (_webViewInitialized)
             {
                 return;
@@ -157,12 +153,12 @@ namespace IXVEVO.DynamicWallpaperBackground
 
             // Begin init with env and wait with timeout
             var initTask = webView.EnsureCoreWebView2Async(env);
-            // If the 20 s timeout wins, the method returns without handlers or navigation, and
-            // initTask keeps running without anyone watching it.
+            // If the 20 s timeout wins, initTask is still awaited, so the handlers and navigation
+            // are set up once it completes.
             var completed = await Task.WhenAny(initTask, Task.Delay(TimeSpan.FromSeconds(20)));
             if (completed != initTask)
             {
-                return;
+                await initTask;
             }
 
             if (webView?.CoreWebView2 == null)
