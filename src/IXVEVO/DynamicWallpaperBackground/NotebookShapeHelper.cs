@@ -42,7 +42,6 @@ namespace IXVEVO.DynamicWallpaperBackground
             return false;
         }
 
-        // Extract core logic into separate method for easier testing
         private static bool ComputeTabletMode()
         {
             // Zero from SM_CONVERTIBLESLATEMODE is read here as slate mode; any other value counts
@@ -50,25 +49,24 @@ namespace IXVEVO.DynamicWallpaperBackground
             var metricConvertibleSlateMode = NativeMethods.GetSystemMetrics(NativeMethods.SM_CONVERTIBLESLATEMODE);
             LogHelper.WriteBgLog($"GetSystemMetrics(SM_CONVERTIBLESLATEMODE) returned: {metricConvertibleSlateMode}");
 
-            var isLaptopMode = metricConvertibleSlateMode == 0;
-            // If GetAutoRotationState fails, isTabletMode stays true and the result is always
+            var isSlateMode = metricConvertibleSlateMode == 0;
+            // If GetAutoRotationState fails, isAutoRotationOff stays true and the result is always
             // false.
-            var isTabletMode = true;
+            var isAutoRotationOff = true;
 
             if (NativeMethods.GetAutoRotationState(out var state))
             {
                 LogHelper.WriteBgLog($"GetAutoRotationState returned: {state}");
-                isTabletMode = state != NativeMethods.AR_STATE.AR_ENABLED;
+                isAutoRotationOff = state != NativeMethods.AR_STATE.AR_ENABLED;
             }
             else
             {
                 LogHelper.WriteBgLog("GetAutoRotationState failed or not supported.");
             }
 
-            // True only when the metric is 0 and the rotation state is not AR_ENABLED; e.g. metric
-            // 0 with rotation enabled gives false.
-            var isInTabletLikeMode = isLaptopMode && !isTabletMode;
-            return isInTabletLikeMode;
+            // True only when the metric is 0 and the rotation state is AR_ENABLED; e.g. metric 0
+            // with rotation disabled gives false.
+            return isSlateMode && !isAutoRotationOff;
         }
 
         #endregion
