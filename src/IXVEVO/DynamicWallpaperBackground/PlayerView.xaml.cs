@@ -27,7 +27,7 @@ namespace IXVEVO.DynamicWallpaperBackground
         private bool _webViewInitialized = false;
         private bool _isClosing = false;
 
-        // New event for user setting windows wallpaper
+        // Raised when the user sets their own Windows wallpaper
         public event EventHandler UserSetWindowsWallpaper;
         public event EventHandler WebViewInitialized;
 
@@ -45,7 +45,7 @@ namespace IXVEVO.DynamicWallpaperBackground
             InitializeComponent();
             _assetPath = assetPath;
 
-            SourceInitialized += MainWindow_SourceInitialized;
+            SourceInitialized += PlayerView_SourceInitialized;
             Loaded += PlayerView_Loaded;
         }
 
@@ -61,7 +61,7 @@ namespace IXVEVO.DynamicWallpaperBackground
             }
         }
 
-        private void MainWindow_SourceInitialized(object sender, EventArgs e)
+        private void PlayerView_SourceInitialized(object sender, EventArgs e)
         {
             // Add hook to intercept settings change
             var source = PresentationSource.FromVisual(this) as HwndSource;
@@ -75,11 +75,11 @@ namespace IXVEVO.DynamicWallpaperBackground
                 var wallpaperPath = GetCurrentWallpaperPath();
                 // Compared to the registry value as exact strings, so a different case or form of
                 // the same path is still treated as a user choice.
-                var userOwnedWallpaper = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _assetPath, _staticImage);
+                var appWallpaperPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _assetPath, _staticImage);
 
                 // Error text such as "No config" or "Cannot read" also differs from the path, so a
                 // failed read raises the event too.
-                if (wallpaperPath != userOwnedWallpaper)
+                if (wallpaperPath != appWallpaperPath)
                 {
                     LogHelper.WriteBgLog($"[{DateTime.Now:HH:mm:ss}] User set their owned wallpaper");
                     UserSetWindowsWallpaper?.Invoke(this, EventArgs.Empty);
@@ -216,7 +216,7 @@ namespace IXVEVO.DynamicWallpaperBackground
             // SystemEvents keeps a reference to the handler; without removing it the closed window
             // would stay alive and still get unlock events.
             SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
-            SourceInitialized -= MainWindow_SourceInitialized;
+            SourceInitialized -= PlayerView_SourceInitialized;
             Loaded -= PlayerView_Loaded;
             base.OnClosed(e);
         }
@@ -253,8 +253,7 @@ namespace IXVEVO.DynamicWallpaperBackground
         public IntPtr GetWindowHandle()
         {
             // The handle is zero until the window's source has been created.
-            var wih = new WindowInteropHelper(this);
-            return wih.Handle;
+            return new WindowInteropHelper(this).Handle;
         }
 
         private void CoreWebView2_WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
