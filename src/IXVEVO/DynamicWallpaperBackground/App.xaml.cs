@@ -393,10 +393,10 @@ namespace IXVEVO.DynamicWallpaperBackground
                                     _playerView.Hide();
                                 }
                             }
-                            catch (Exception eEx)
+                            catch (Exception hideEx)
                             {
                                 LogHelper.WriteBgLog(
-                                    message: "Error hiding PlayerView after display change: " + eEx,
+                                    message: "Error hiding PlayerView after display change: " + hideEx,
                                     logname: LogType.BgError);
                             }
 
@@ -435,10 +435,10 @@ namespace IXVEVO.DynamicWallpaperBackground
                                 _playerView.Hide();
                             }
                         }
-                        catch (Exception eEx)
+                        catch (Exception hideEx)
                         {
                             LogHelper.WriteBgLog(
-                                message: "Error hiding PlayerView after display change: " + eEx,
+                                message: "Error hiding PlayerView after display change: " + hideEx,
                                 logname: LogType.BgError);
                         }
                     }
@@ -567,19 +567,18 @@ namespace IXVEVO.DynamicWallpaperBackground
             {
                 try
                 {
-                    App app = _app; // cache
-                    if (app is null) return;
+                    if (_app is null) return;
 
                     if (isTabletMode)
                     {
                         // Tablet-like: hide dynamic wallpaper if it is visible
-                        if (app._playerView is not null)
+                        if (_app._playerView is not null)
                         {
                             try
                             {
-                                if (app._playerView.IsVisible)
+                                if (_app._playerView.IsVisible)
                                 {
-                                    app._playerView.Hide();
+                                    _app._playerView.Hide();
                                     LogHelper.WriteBgLog(
                                         
                                         logname: LogType.BgInfo,
@@ -605,7 +604,7 @@ namespace IXVEVO.DynamicWallpaperBackground
                     else
                     {
                         // Non tablet-like: ensure dynamic wallpaper is shown
-                        if (app._playerView is null || !app._playerView.IsLoaded)
+                        if (_app._playerView is null || !_app._playerView.IsLoaded)
                         {
                             LogHelper.WriteBgLog(
                                
@@ -615,13 +614,13 @@ namespace IXVEVO.DynamicWallpaperBackground
                             // Tablet mode is the only thing checked here. This path can show the
                             // player even while the topology is EXTERNAL, until the next display
                             // change hides it again.
-                            app.EnsurePlayerView(app._assetPath!);
+                            _app.EnsurePlayerView(_app._assetPath!);
                         }
                         else
                         {
                             try
                             {
-                                app._playerView.Show();
+                                _app._playerView.Show();
                                 LogHelper.WriteBgLog(
                                  
                                     logname: LogType.BgInfo,
@@ -736,7 +735,7 @@ namespace IXVEVO.DynamicWallpaperBackground
             // Clean up WallpaperHelper
             _helper = null;
 
-            // Reset startup setting - using original logic, only reset dynamic wallpaper state
+            // Reset startup setting: only the dynamic wallpaper state is reset
             var appData = DynamicWallpaperStorageDataHelper.GetAppData();
             // Runs on every exit, not only when the user changes the wallpaper. Normal shutdown
             // therefore also saves the dynamic wallpaper as off.
