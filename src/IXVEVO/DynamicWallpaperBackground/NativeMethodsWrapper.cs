@@ -101,8 +101,7 @@ namespace IXVEVO.DynamicWallpaperBackground
         /// <returns>The result of the SetParent call.</returns>
         public static IntPtr ManagedSetParent(IntPtr childHwnd, IntPtr parentHwnd)
         {
-            var result = NativeMethods.SetParent(childHwnd, parentHwnd);
-            return result;
+            return NativeMethods.SetParent(childHwnd, parentHwnd);
         }
 
         /// <summary>
@@ -128,8 +127,7 @@ namespace IXVEVO.DynamicWallpaperBackground
         /// <returns>Result of the SendMessage operation.</returns>
         public static IntPtr ManagedSendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam)
         {
-            var result = NativeMethods.SendMessage(hWnd, Msg, wParam, lParam);
-            return result;
+            return NativeMethods.SendMessage(hWnd, Msg, wParam, lParam);
         }
 
 		/// <summary>
@@ -138,12 +136,10 @@ namespace IXVEVO.DynamicWallpaperBackground
 		/// <returns>Window handle for the desktop window.</returns>
         public static IntPtr GetDesktopHandle()
         {
-            var desktopHandle = IntPtr.Zero;
-
             /* Setting the wallpaper directly on the desktop by finding the window "SysListView32" / "FolderView" and attaching it as the parent of the given window */
 
             /* First of all the "Program Manager"-Window is captured (its handle is intrinsically saved anyway, too) */
-            desktopHandle = NativeMethods.FindWindow("Progman", null);
+            var desktopHandle = NativeMethods.FindWindow("Progman", null);
             // Zero here means no Progman window was found; the calls below then also return zero.
             LogHelper.WriteBgLog("Progman Handle: 0x" + desktopHandle.ToString("X"));
 
@@ -182,12 +178,11 @@ namespace IXVEVO.DynamicWallpaperBackground
             IntPtr progman = NativeMethods.FindWindow("Progman", null);
             LogHelper.WriteBgLog("Progman Handle: " + progman.ToString("X"));
 
-            IntPtr result = IntPtr.Zero;
             // Message 0x052C to Progman asks the shell to create the WorkerW layer between
             // wallpaper and icons. The 1000 ms timeout keeps a hung shell from blocking this
             // thread; the result is not checked, and the search below simply finds nothing when it
             // failed.
-            NativeMethods.SendMessageTimeout(progman, 0x052C, new IntPtr(0xD), new IntPtr(0x1), NativeMethods.SendMessageTimeoutFlags.SMTO_NORMAL, 1000, out result);
+            NativeMethods.SendMessageTimeout(progman, 0x052C, new IntPtr(0xD), new IntPtr(0x1), NativeMethods.SendMessageTimeoutFlags.SMTO_NORMAL, 1000, out _);
 
             IntPtr workerw = IntPtr.Zero;
 
@@ -196,14 +191,14 @@ namespace IXVEVO.DynamicWallpaperBackground
             NativeMethods.EnumWindows(
                 (tophandle, topparamhandle) =>
                 {
-                    IntPtr shenDllDefView = NativeMethods.FindWindowEx(tophandle, IntPtr.Zero, "SHELLDLL_DefView", IntPtr.Zero);
-                    if (shenDllDefView != IntPtr.Zero)
+                    IntPtr shellDllDefView = NativeMethods.FindWindowEx(tophandle, IntPtr.Zero, "SHELLDLL_DefView", IntPtr.Zero);
+                    if (shellDllDefView != IntPtr.Zero)
                     {
                         // The WorkerW wanted is the next sibling after the top-level window that
                         // holds the icons, not a child of it, hence the zero parent and tophandle
                         // as the start point.
                         workerw = NativeMethods.FindWindowEx(IntPtr.Zero, tophandle, "WorkerW", IntPtr.Zero);
-                        LogHelper.WriteBgLog($@"SHELLDLL_DefView handle: 0x{shenDllDefView.ToString("X")}");
+                        LogHelper.WriteBgLog($@"SHELLDLL_DefView handle: 0x{shellDllDefView.ToString("X")}");
                         LogHelper.WriteBgLog($@"First try to get workerw handle: 0x{workerw.ToString("X")}");
                     }
 
@@ -229,7 +224,7 @@ namespace IXVEVO.DynamicWallpaperBackground
         /// </summary>
         /// <param name="windowHandle">The window handle for the window to attach.</param>
         /// <param name="workerw">Reference to the WorkerW object.</param>
-        /// <returns>Window handle for the desktop window.</returns>
+        /// <returns>True when the window has been given its new parent.</returns>
         public static bool TrySetParentWorkerW(IntPtr windowHandle, IntPtr workerw)
         {
             // Major 6, minor 1 is the Windows 7 version number; there the window goes under
