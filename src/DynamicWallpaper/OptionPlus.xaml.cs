@@ -19,7 +19,7 @@ namespace DynamicWallpaper;
 /// </summary>
 public partial class OptionPlus : Window, INotifyPropertyChanged
 {
-    private Process myProcess;
+    private Process playerProcess;
     private string _source1;
     public string Source1
     {
@@ -106,8 +106,7 @@ public partial class OptionPlus : Window, INotifyPropertyChanged
     {
         // Monitors are sorted left to right by their bounds, and AttachToDesktop receives this
         // order.
-        var orderScreens = IXVEVO.DynamicWallpaperBackground.DisplayMonitorHelper.GetAllMonitors().OrderBy(s => s.Bounds.Left).ToList();
-        return orderScreens;
+        return IXVEVO.DynamicWallpaperBackground.DisplayMonitorHelper.GetAllMonitors().OrderBy(s => s.Bounds.Left).ToList();
     }
     private void CreateLiveWallpaperOnInternalDisplay(List<IXVEVO.DynamicWallpaperBackground.DisplayMonitor> orderScreens, IntPtr hwnd)
     {
@@ -148,24 +147,23 @@ public partial class OptionPlus : Window, INotifyPropertyChanged
         var locationDisplay = orderScreens.Find(d => d.DisplayName.Contains("Display1"));
         IXVEVO.DynamicWallpaperBackground.VideoMpvPlayer player = new IXVEVO.DynamicWallpaperBackground.VideoMpvPlayer(wallpaperPath, locationDisplay);
         // A new theme or an unlock replaces the player that is still running.
-        if (myProcess != null && !myProcess.HasExited)
+        if (playerProcess != null && !playerProcess.HasExited)
         {
-            myProcess.Kill();
+            playerProcess.Kill();
         }
-        myProcess = player.Start();
+        playerProcess = player.Start();
         // WaitForInputIdle returns after at most 2000 ms and waits only while the player has a
         // message loop; the extra 500 ms gives the player time to create its window, because
         // FindMainWindowForProcess runs once and is never retried.
-        myProcess.WaitForInputIdle(2000);
+        playerProcess.WaitForInputIdle(2000);
         Task.Delay(500).Wait();
-        var processId = myProcess.Id;
-        Console.WriteLine(string.Format("Process handle: {0}", myProcess.SafeHandle));
-        IntPtr fHandle = IXVEVO.DynamicWallpaperBackground.NativeMethodsWrapper.FindMainWindowForProcess((uint)processId);
+        Console.WriteLine(string.Format("Process handle: {0}", playerProcess.SafeHandle));
+        IntPtr playerWindowHandle = IXVEVO.DynamicWallpaperBackground.NativeMethodsWrapper.FindMainWindowForProcess((uint)playerProcess.Id);
         // With no window found, the video process keeps running but nothing is attached to the
         // desktop, and the caller gets false.
-        if (!fHandle.Equals(IntPtr.Zero))
+        if (!playerWindowHandle.Equals(IntPtr.Zero))
         {
-            CreateLiveWallpaperOnInternalDisplay(orderScreens, fHandle);
+            CreateLiveWallpaperOnInternalDisplay(orderScreens, playerWindowHandle);
             return true;
         }
         return false;
